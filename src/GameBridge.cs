@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text.Json;
 using BepInEx.Core.Logging.Interpolation;
 using HarmonyLib;
+using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Unity.Collections;
 using Unity.Netcode;
@@ -81,6 +82,47 @@ internal static class GameBridge
     private static double Clock => run && !run.WasCollected
         ? Math.Max(lastTime, run.currentRunTimeInSeconds)
         : lastTime;
+
+    /// <summary>
+    /// Called on every redraw. Registers Receive again whenever the network manager changes, looks for the results
+    /// panel once a second until one is known, and on the host refreshes the roster and the game's statistics objects
+    /// once a second and, while the run runs, builds, applies and publishes a snapshot twice a second.
+    /// </summary>
+    internal static void Tick()
+    {
+        var manager = NetworkManager.Singleton;
+        if (manager && manager.CustomMessagingManager != messaging)
+        {
+            messaging = manager.CustomMessagingManager;
+            // Kept in receiver for as long as the handler is registered.
+            receiver = DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
+                new Action<ulong, FastBufferReader>(Receive));
+            messaging?.RegisterNamedMessageHandler(Channel, receiver);
+        }
+        var now = Time.unscaledTime;
+        if (!results && now >= nextPanelLookup)
+        {
+            nextPanelLookup = now + 1;
+            results = UnityEngine.Object.FindObjectOfType<RunOverviewPanel>();
+        }
+        if (!IsHost) return;
+        if (now >= nextRoster)
+        {
+            nextRoster = now + 1;
+            nativeDamageTracker = UnityEngine.Object.FindObjectOfType<ServerPlayerStatsTracker>();
+            nativePlayerStats = UnityEngine.Object.FindObjectsOfType<PlayerStats>();
+            var players = UnityEngine.Object.FindObjectOfType<GameplayPlayerManager>();
+            if (players)
+                foreach (var identity in players.Identities)
+                    if (identity) ledger.Name(identity.OwnerClientId, identity.PlayerName, ColorUtility.ToHtmlStringRGB(identity.PlayerColor));
+        }
+        if (Running && now >= nextSend)
+        {
+            lastTime = Clock;
+            ApplySnapshot(CreateSnapshot());
+            Publish();
+        }
+    }
 
     private static MeterSnapshot CreateSnapshot()
     {
@@ -365,11 +407,11 @@ internal static class GameBridge
     {
         try
         {
-            // Only the removal that empties livingBosses records the time; a despawn after a death
-            // finds the id already gone and changes nothing.
+            // Only the removal that empties livingBosses records the time and closes the fight; a
+            // despawn after a death finds the id already gone and changes nothing.
             if (IsHost && livingBosses.Remove(target.NetworkObjectId)
                 && livingBosses.Count == 0)
-                lastBossDeath = Clock;
+                ledger.FinishBoss(lastBossDeath = Clock);
         }
         catch (Exception ex) { Error("Boss end", ex); }
     }

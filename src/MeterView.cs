@@ -445,7 +445,7 @@ public sealed class MeterView : MonoBehaviour
     private void BossRetentionField(ref float y)
     {
         Text(settingsBody, "Итоги босса после смерти (с)", 4, y, 322, 31, 15, Paper);
-        Button(settingsBody, "−", 350, y, 32, 29, () => cfg.BossHoldSeconds.Value = Math.Max(0, cfg.BossHoldSeconds.Value - 1));
+        Button(settingsBody, "−", 350, y, 32, 29, () => cfg.ResultsHoldSeconds.Value = Math.Max(0, cfg.ResultsHoldSeconds.Value - 1));
         var field = Rect("BossHoldSeconds", settingsBody, 387, y, 76, 29);
         var box = field.gameObject.AddComponent<Image>();
         box.color = new Color(.16f, .15f, .19f, 1);
@@ -465,14 +465,14 @@ public sealed class MeterView : MonoBehaviour
             // Non-numeric input leaves the value unchanged, and numbers are clamped to 0..3600.
             // The field is then rewritten with the stored value, so 5000 shows as 3600 and -5 as
             // 0.
-            if (int.TryParse(value, out var seconds)) cfg.BossHoldSeconds.Value = Math.Clamp(seconds, 0, 3600);
-            bossRetentionInput.SetTextWithoutNotify(cfg.BossHoldSeconds.Value.ToString(CultureInfo.InvariantCulture));
+            if (int.TryParse(value, out var seconds)) cfg.ResultsHoldSeconds.Value = Math.Clamp(seconds, 0, 3600);
+            bossRetentionInput.SetTextWithoutNotify(cfg.ResultsHoldSeconds.Value.ToString(CultureInfo.InvariantCulture));
         }));
         textActions.Add(commit);
         bossRetentionInput.onEndEdit.AddListener(commit);
-        Button(settingsBody, "+", 468, y, 32, 29, () => cfg.BossHoldSeconds.Value = Math.Min(3600, cfg.BossHoldSeconds.Value + 1));
+        Button(settingsBody, "+", 468, y, 32, 29, () => cfg.ResultsHoldSeconds.Value = Math.Min(3600, cfg.ResultsHoldSeconds.Value + 1));
         // The text is not overwritten while the player is typing in the field.
-        settingsRefresh.Add(() => { if (!bossRetentionInput.isFocused) bossRetentionInput.SetTextWithoutNotify(cfg.BossHoldSeconds.Value.ToString(CultureInfo.InvariantCulture)); });
+        settingsRefresh.Add(() => { if (!bossRetentionInput.isFocused) bossRetentionInput.SetTextWithoutNotify(cfg.ResultsHoldSeconds.Value.ToString(CultureInfo.InvariantCulture)); });
         y += 37;
     }
 
@@ -539,7 +539,7 @@ public sealed class MeterView : MonoBehaviour
         // at the end of the method.
         used = 0;
         dividerAfterRow = -1;
-        if (cfg.Boss.Value && bossLifetime.Show(Time.unscaledTimeAsDouble, cfg.BossHoldSeconds.Value))
+        if (cfg.Boss.Value && bossLifetime.Show(Time.unscaledTimeAsDouble, cfg.ResultsHoldSeconds.Value))
         {
             Section(snapshot.BossActive ? "БОСС · БОЙ" : "БОСС · ИТОГ", Gold);
             var bossTotal = snapshot.Players.Sum(p => p.BossDamage);
@@ -572,12 +572,47 @@ public sealed class MeterView : MonoBehaviour
                 AddLine(label, DpsDisplay.Select(cfg.DpsMode.Value, spell.Dps, spell.GameDps), spell.Damage, Percent(spell.Damage, player.Damage), Paper, spell.Spell, false);
             }
         }
+        var quest = GameBridge.DisplayQuest;
+        // A live objective shows; a completed one stays for the hold time after it ended.
+        if (quest != null && (!quest.Completed || Time.unscaledTimeAsDouble < quest.LocalEndedAt + cfg.ResultsHoldSeconds.Value))
+            DrawQuest(quest, snapshot);
         for (var i = used; i < lines.Count; i++) lines[i].Root.gameObject.SetActive(false);
         LayoutMeter();
         // Once native card artwork exists, the card frame draws the background and the plain tint
         // is cleared.
         background.color = meterCardFrame != null ? Color.clear : new Color(Ink.r, Ink.g, Ink.b, cfg.Opacity.Value);
     }
+
+    /// <summary>
+    /// The objective's name, then a row per player with its part and share; clean is a percentage of the area, and
+    /// orders also show the player's errors.
+    /// </summary>
+    [HideFromIl2Cpp]
+    private void DrawQuest(QuestProgress quest, MeterSnapshot snapshot)
+    {
+        Section(QuestTitle(quest.Kind), Gold, "", "ВКЛАД");
+        var total = quest.Players.Values.Sum(p => p.Value);
+        foreach (var (id, score) in quest.Players.OrderByDescending(p => p.Value.Value))
+        {
+            var player = snapshot.Players.FirstOrDefault(p => p.Id == id) ?? new PlayerScore { Id = id };
+            var value = quest.Kind == Objective.Clean ? score.Value.ToString("0.0", CultureInfo.InvariantCulture) + "%" : Number(score.Value);
+            var errors = quest.Kind == Objective.Orders ? $"{score.Errors} {Tr("ошибки")}" : "";
+            Next().Set(PlayerName(player), errors, value, Percent(score.Value, total), PlayerTint(player.Color), null, true, 0);
+        }
+    }
+
+    private static string QuestTitle(Objective kind) => kind switch
+    {
+        Objective.Capture => "ЗАХВАТ",
+        Objective.Hunt => "ОХОТА",
+        Objective.Statues => "СТАТУИ",
+        Objective.Stock => "ПРИПАСЫ",
+        Objective.Herding => "ЗАГОН",
+        Objective.Orders => "ЗАКАЗЫ",
+        Objective.Push => "СФЕРЫ",
+        Objective.Clean => "ОЧИСТКА",
+        _ => "ЖЕРТВА",
+    };
 
     private string PlayerName(PlayerScore player) =>
         !string.IsNullOrWhiteSpace(player.Name) ? player.Name : $"{Tr("Игрок")} {player.Id + 1}";
@@ -623,10 +658,10 @@ public sealed class MeterView : MonoBehaviour
         for (var i = 0; i < used; i++) lines[i].Layout(currentWidth - 36, name, dps, damage, share);
     }
 
-    private void Section(string title, Color color)
+    private void Section(string title, Color color, string dps = "УВС", string damage = "УРОН")
     {
         var line = Next();
-        line.Set(Tr(title), Tr("УВС"), Tr("УРОН"), "%", color, null, true, 0);
+        line.Set(Tr(title), Tr(dps), Tr(damage), "%", color, null, true, 0);
         line.Name.alignment = line.Dps.alignment = line.Damage.alignment = line.Share.alignment = TextAlignmentOptions.Center;
         line.Background.color = new Color(.27f, .30f, .28f, .55f);
     }

@@ -640,6 +640,17 @@ internal static class QuestBridge
     /// </summary>
     [ThreadStatic] private static SacrificeHit sacrificeHit;
 
+    /// <summary>
+    /// Called by GameBridge for each credited hit: the owner's damage counts toward the sacrifice when the hit lands
+    /// on the enemy that BeforeSacrificeHit recorded for the live objective, capped at the health it had before.
+    /// </summary>
+    internal static void RecordSacrificeDamage(EnemyHealthContainer enemy, ulong owner, double amount)
+    {
+        var hit = sacrificeHit;
+        if (hit.Enemy == IntPtr.Zero || hit.Enemy != enemy.Pointer || active == null || hit.ObjectiveInstance != active.Pointer) return;
+        Add(Objective.Sacrifice, owner, Math.Min(amount, hit.HealthBeforeHit));
+    }
+
     private readonly record struct SacrificeHit(IntPtr Enemy, IntPtr ObjectiveInstance, float HealthBeforeHit);
 
     // Tint the cleaner particle with the owning player's colour so the cleaned

@@ -125,10 +125,12 @@ public sealed class EnemyHealthContainer : HealthContainer
         Despawn();
     }
 
-    /// <summary>The game's stat tracker counts the hit here.</summary>
+    /// <summary>The game's stat tracker counts the hit here, on the server.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RecordDamageDealtToEnemy(float amount, DamageInfo damageSource) =>
-        UnityEngine.Object.FindObjectOfType<ServerPlayerStatsTracker>()?.Count(damageSource, amount);
+    public void RecordDamageDealtToEnemy(float amount, DamageInfo damageSource)
+    {
+        if (IsServer) UnityEngine.Object.FindObjectOfType<ServerPlayerStatsTracker>()?.Count(damageSource, amount);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HealthDepleted() { }

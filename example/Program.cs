@@ -5,19 +5,16 @@
  * a solo host. The commands are listed in the README.
  */
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using BrigadeDps;
 using StandIn;
-using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Localization;
-using UnityEngine.UI;
 
 var network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
 var client = args.Length == 2 && args[0] == "--client";

@@ -37,6 +37,7 @@ internal static class World
     internal static void Start(bool run = true)
     {
         NetworkManager.Singleton = Host;
+        if (Rows("Settings").Length > 0) Key(UnityEngine.InputSystem.Key.Escape);
         foreach (var field in typeof(Options).GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
                      .Where(f => f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(ConfigEntry<>)))
         {

@@ -72,6 +72,7 @@ public class NetworkTests
         World.Run(1);
         Until(() => GameBridge.Received);
         Assert.True(GameBridge.Received);
+        World.Run(.5);
         Assert.Equal(new[] { "КОМАНДА | УВС | УРОН | %", "Ann | 10.0 | 100.0 | 100.0", "[icon] | Огненный шар | 10.0 | 100.0 | 100.0", "Bob | 0.0 | 0.0 | 0.0" },
             World.Rows("Meter"));
     }

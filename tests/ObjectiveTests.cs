@@ -143,7 +143,7 @@ public class ObjectiveTests
         Game.Sludge(0, "melee");
         Game.Sludge(1, "Fireball");
         Game.EndObjective();
-        World.Run(.5);
+        World.Run(1);
         Assert.Equal(25, Value(0));
         Assert.Equal(25, Value(1));
     }

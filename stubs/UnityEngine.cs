@@ -228,7 +228,6 @@ namespace UnityEngine
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -272,7 +271,6 @@ namespace UnityEngine
         public static Color white => new(1, 1, 1);
         public static Color Lerp(Color x, Color y, float t) =>
             new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-        public override string ToString() => ColorUtility.ToHtmlStringRGB(this);
     }
 
     public static class ColorUtility
@@ -324,25 +322,23 @@ namespace UnityEngine
 
     public sealed class Texture2D : Object
     {
-        private Color[] pixels;
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
         public int width { get; }
         public int height { get; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
-        public void SetPixels(Color[] colors) =>
-            pixels = colors.Length == width * height ? colors : throw new ArgumentException("Wrong pixel count");
+        public void SetPixels(Color[] colors)
+        {
+            if (colors.Length != width * height) throw new ArgumentException("Wrong pixel count");
+        }
         public void Apply() { }
     }
 
     /// <summary>Also a blank placeholder for the game's art, made with only a name.</summary>
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Vector4 border { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
-            SpriteMeshType meshType, Vector4 border) => new() { texture = texture, border = border };
+            SpriteMeshType meshType, Vector4 border) => new();
     }
 
     public enum ParticleSystemGradientMode { Color, Gradient }

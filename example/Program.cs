@@ -86,7 +86,7 @@ static void Play(string[] word, string line)
         case "config": Console.Write(File.ReadAllText(Path.Combine("BepInEx", "config", EntryPoint.Id + ".cfg"))); break;
         case "objective":
             if (word[1] == "end") Game.EndObjective();
-            else Game.StartObjective(Enum.Parse<Objective>(word[1], true));
+            else Game.StartObjective(Enum.Parse<Objective>(word[1], true), word.ElementAtOrDefault(2) == "simon");
             break;
         case "capture": Game.Capture(Number(word[1]), word.Skip(2).Select(ulong.Parse)); break;
         case "hunt": Game.Hunt(Id(1), word[2], Number(word[3])); break;

@@ -596,7 +596,7 @@ public sealed class MeterView : MonoBehaviour
         {
             var player = snapshot.Players.FirstOrDefault(p => p.Id == id) ?? new PlayerScore { Id = id };
             var value = quest.Kind == Objective.Clean ? score.Value.ToString("0.0", CultureInfo.InvariantCulture) + "%" : Number(score.Value);
-            var errors = quest.Kind == Objective.Orders ? $"{score.Errors} {Tr("ошибки")}" : "";
+            var errors = quest.Kind == Objective.Orders ? $"{Tr("ошибок")}: {score.Errors}" : "";
             Next().Set(PlayerName(player), errors, value, Percent(score.Value, total), PlayerTint(player.Color), null, true, 0);
         }
     }

@@ -647,7 +647,7 @@ internal static class QuestBridge
     internal static void RecordSacrificeDamage(EnemyHealthContainer enemy, ulong owner, double amount)
     {
         var hit = sacrificeHit;
-        if (hit.Enemy == IntPtr.Zero || hit.Enemy != enemy.Pointer || active == null || hit.ObjectiveInstance != active.Pointer) return;
+        if (hit.Enemy != enemy.Pointer || active == null || hit.ObjectiveInstance != active.Pointer) return;
         Add(Objective.Sacrifice, owner, Math.Min(amount, hit.HealthBeforeHit));
     }
 

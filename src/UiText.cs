@@ -73,7 +73,7 @@ internal static class UiText
         ["ОЧИСТКА"] = "CLEAN",
         ["ЖЕРТВА"] = "SACRIFICE",
         ["ВКЛАД"] = "SCORE",
-        ["ошибки"] = "errors",
+        ["ошибок"] = "errors",
     };
 
     /// <summary>

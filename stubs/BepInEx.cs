@@ -21,20 +21,16 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInIncompatibilityAttribute : Attribute
     {
-        public BepInIncompatibilityAttribute(string IncompatibilityGUID) => this.IncompatibilityGUID = IncompatibilityGUID;
-
-        public string IncompatibilityGUID { get; }
+        public BepInIncompatibilityAttribute(string IncompatibilityGUID) { }
     }
 }
 
@@ -230,7 +226,6 @@ namespace BepInEx.Configuration
                     else if (line.IndexOf('=') is var eq and > 0) orphans[new(section, line[..eq].Trim())] = line[(eq + 1)..].Trim();
                 }
             }
-            if (saveOnInit) Save();
         }
 
         /// <summary>Whether binding a new entry or changing a value saves the file at once.</summary>

@@ -352,24 +352,52 @@ public sealed class HerdingObjectiveManager : ObjectiveManagerBase
 
 public enum OrderResult { Check, Success, Fail }
 
-/// <summary>Compares an entered order with the one the objective asks for.</summary>
-public class RandomOrderDeterminer : Il2CppObjectBase
+/// <summary>Checks the orders entered for an orders objective.</summary>
+public abstract class OrderDeterminer : Il2CppObjectBase
 {
-    public int Order = 1;
+    /// <summary>The order that is right to enter next.</summary>
+    public abstract int Expected { get; }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public OrderResult TryOrderCheck(int entered) => entered == Order ? OrderResult.Success : OrderResult.Fail;
+    public abstract OrderResult TryOrderCheck(int entered);
 }
 
-public sealed class SimonSaysOrderDeterminer : Il2CppObjectBase
+/// <summary>Compares an entered order with the one the objective asks for.</summary>
+public class RandomOrderDeterminer : OrderDeterminer
 {
+    public int Order = 1;
+    public override int Expected => Order;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public OrderResult TryOrderCheck(int entered) => OrderResult.Check;
+    public override OrderResult TryOrderCheck(int entered) => entered == Order ? OrderResult.Success : OrderResult.Fail;
+}
+
+/// <summary>
+/// Asks for a sequence of orders: Check for each right one before the last, Success for the last, Fail for a wrong
+/// one; after a Success or a Fail the sequence starts again.
+/// </summary>
+public sealed class SimonSaysOrderDeterminer : OrderDeterminer
+{
+    public int[] Sequence = { 1, 2 };
+    private int step;
+    public override int Expected => Sequence[step];
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override OrderResult TryOrderCheck(int entered)
+    {
+        if (entered != Sequence[step])
+        {
+            step = 0;
+            return OrderResult.Fail;
+        }
+        if (++step < Sequence.Length) return OrderResult.Check;
+        step = 0;
+        return OrderResult.Success;
+    }
 }
 
 public sealed class OrderObjective : ObjectiveManagerBase
 {
-    public RandomOrderDeterminer currentOrderDeterminer = new();
+    public OrderDeterminer currentOrderDeterminer = new RandomOrderDeterminer();
 }
 
 public sealed class OrderObjectiveInteractable : NetworkBehaviour
@@ -585,7 +613,8 @@ namespace StandIn
         /// <summary>Lethal-rune damage, which only the game's own tracker counts.</summary>
         public static void Rune(ulong player, float amount) => Stats.For(player).Add(GameplayStatType.LethalRuneDamage, amount);
 
-        public static void StartObjective(global::Objective kind)
+        /// <summary>Starts an objective; an orders objective asks for a sequence of orders when sequence is set.</summary>
+        public static void StartObjective(global::Objective kind, bool sequence = false)
         {
             Objective = kind switch
             {
@@ -609,6 +638,7 @@ namespace StandIn
                     sludge ??= Create("SludgeExplosion").AddComponent<Explosion>();
                     sludge.cleanerParticle = new CleanerParticle { emitter = sludge.gameObject.AddComponent<ParticleSystem>() };
                     break;
+                case OrderObjective orders when sequence: orders.currentOrderDeterminer = new SimonSaysOrderDeterminer(); break;
                 case SacrificeObjectiveManager sacrifice: sacrifice.activeSacrificePoint = Spawned<SacrificePoint>("SacrificePoint"); break;
             }
             Director.NotifyObjectiveStarted(new IAmObjective(Objective.Pointer));
@@ -654,7 +684,7 @@ namespace StandIn
             var objective = Live<OrderObjective>();
             var interactable = Spawned<OrderObjectiveInteractable>("OrderInteractable");
             interactable.Objective = objective;
-            interactable.Entered = right ? objective.currentOrderDeterminer.Order : -1;
+            interactable.Entered = right ? objective.currentOrderDeterminer.Expected : -1;
             typeof(OrderObjectiveInteractable).GetMethod("__rpc_handler_3590276047", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
                 .Invoke(null, new object[] { interactable, default(FastBufferReader), new __RpcParams { Ext = { Receive = { SenderClientId = player } } } });
             interactable.Despawn();

@@ -154,8 +154,6 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
         /// <summary>Stand-in for the transport's port on 127.0.0.1; 0 makes a host without network (solo).</summary>
@@ -176,7 +174,7 @@ namespace Unity.Netcode
         /// <summary>Becomes the server; with a Port, accepts clients and gives them the ids 1, 2, and so on.</summary>
         public void StartHost()
         {
-            Begin(true, ServerClientId);
+            Begin(true);
             if (Port == 0) return;
             var listening = listener = new TcpListener(IPAddress.Loopback, Port);
             listening.Start();
@@ -185,32 +183,26 @@ namespace Unity.Netcode
                 for (ulong id = 1; ; id++)
                 {
                     var client = new Peer(id, listening.AcceptTcpClient());
-                    lock (peers)
-                    {
-                        client.Writer.Write(id);
-                        peers.Add(client);
-                    }
+                    lock (peers) peers.Add(client);
                     Receive(client);
                 }
             });
         }
 
-        /// <summary>Connects to the host on Port and takes the client id that it sends.</summary>
+        /// <summary>Connects to the host on Port.</summary>
         public void StartClient()
         {
             var socket = new TcpClient();
             socket.Connect(IPAddress.Loopback, Port);
             var server = new Peer(ServerClientId, socket);
-            Begin(false, server.Reader.ReadUInt64());
+            Begin(false);
             lock (peers) peers.Add(server);
             Receive(server);
         }
 
-        private void Begin(bool server, ulong id)
+        private void Begin(bool server)
         {
             IsServer = server;
-            IsClient = true;
-            LocalClientId = id;
             CustomMessagingManager = new CustomMessagingManager(this);
             Singleton = this;
         }
@@ -224,7 +216,7 @@ namespace Unity.Netcode
                 foreach (var peer in peers) peer.Socket.Dispose();
                 peers.Clear();
             }
-            IsServer = IsClient = false;
+            IsServer = false;
             CustomMessagingManager = null;
         }
 

@@ -380,7 +380,7 @@ namespace StandIn
     public static class Engine
     {
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new();
-        public static event Action FrameStarted, FrameEnded;
+        public static event Action FrameStarted;
 
         public static void Frame(float seconds)
         {
@@ -389,7 +389,6 @@ namespace StandIn
             FrameStarted?.Invoke();
             Send("Update");
             Send("LateUpdate");
-            FrameEnded?.Invoke();
         }
 
         private static void Send(string message)

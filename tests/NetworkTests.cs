@@ -70,6 +70,8 @@ public class NetworkTests
         AsHost();
         Game.Hit(0, "Fireball", 100);
         World.Run(1);
+        // Host and client share GameBridge here: what the host showed itself goes, so the rows are the client's.
+        GameBridge.Current = new();
         Until(() => GameBridge.Received);
         Assert.True(GameBridge.Received);
         World.Run(.5);

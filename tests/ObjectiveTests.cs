@@ -104,10 +104,14 @@ public class ObjectiveTests
         Game.Order(0, true);
         Game.Order(0, false);
         Game.Order(1, false);
+        // In a sequence only its last order succeeds; the Check of the first one is not credited.
+        ((OrderObjective)Game.Objective).currentOrderDeterminer = new SimonSaysOrderDeterminer();
+        Game.Order(1, true);
+        Game.Order(1, true);
         World.Run(1);
         var rows = World.Rows("Meter");
-        Assert.Contains("Ann | 1 ошибки | 1.0 | 100.0", rows);
-        Assert.Contains("Bob | 1 ошибки | 0.0 | 0.0", rows);
+        Assert.Contains("Ann | ошибок: 1 | 1.0 | 50.0", rows);
+        Assert.Contains("Bob | ошибок: 1 | 1.0 | 50.0", rows);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 
-namespace BrigadeDps;
+namespace BrigadeDps.Earlier;
 
 [BepInPlugin(Id, "Brigade DPS", "1.0.2")]
 [BepInIncompatibility("other_author.DamageMeter")]

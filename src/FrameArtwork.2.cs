@@ -1,6 +1,6 @@
 using System;
 
-namespace BrigadeDps;
+namespace BrigadeDps.Earlier;
 
 // Straight interior segments stretch, while 48x48 pixel corners remain undistorted.
 public static class FrameArtwork

@@ -8,7 +8,7 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
-namespace BrigadeDps;
+namespace BrigadeDps.Earlier;
 
 [HarmonyPatch]
 static class GameBridge {

@@ -8,6 +8,7 @@
  * static state, and the ended flag stops native capture once results have been shown.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using BepInEx.Core.Logging.Interpolation;
@@ -37,8 +38,8 @@ internal static class GameBridge
     /// Every boss id seen this run, so each boss is counted once; livingBosses keeps only those not
     /// yet dead or despawned.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<ulong> observedBosses = [];
-    private static readonly System.Collections.Generic.HashSet<ulong> livingBosses = [];
+    private static readonly HashSet<ulong> observedBosses = [];
+    private static readonly HashSet<ulong> livingBosses = [];
     private static ServerPlayerStatsTracker nativeDamageTracker;
     private static PlayerStats[] nativePlayerStats = Array.Empty<PlayerStats>();
     private static RunManager run;
@@ -136,12 +137,12 @@ internal static class GameBridge
         {
             // Copies the game DPS from the previous Current first, so the last known figures
             // remain after the run ends or when a player's stats can't be found.
-            var native = Current.Players.FirstOrDefault(p => p.Id == player.Id);
-            if (native != null)
+            var previous = Current.Players.FirstOrDefault(p => p.Id == player.Id);
+            if (previous != null)
             {
-                player.GameDps = native.GameDps;
+                player.GameDps = previous.GameDps;
                 foreach (var spell in player.Spells)
-                    spell.GameDps = native.Spells.FirstOrDefault(s => s.Spell == spell.Spell)?.GameDps;
+                    spell.GameDps = previous.Spells.FirstOrDefault(s => s.Spell == spell.Spell)?.GameDps;
             }
             // After results, only the carried-over values are used.
             if (ended)
@@ -155,7 +156,7 @@ internal static class GameBridge
                 continue;
             try
             {
-                var spells = new System.Collections.Generic.Dictionary<int, double?>();
+                var spells = new Dictionary<int, double?>();
                 foreach (var kv in stats.GetEquippedSpellStats())
                 {
                     var attributes = kv.Value;
@@ -188,8 +189,7 @@ internal static class GameBridge
             return;
         try
         {
-            var trackers = nativeDamageTracker.playerStatsTrackers;
-            foreach (var player in trackers)
+            foreach (var player in nativeDamageTracker.playerStatsTrackers)
             {
                 if (player == null) continue;
                 var stats = player.GetStats();
@@ -200,7 +200,7 @@ internal static class GameBridge
                     || !stats.TryGetValue(GameplayStatType.Damage, out var damage))
                     continue;
                 stats.TryGetValue(GameplayStatType.LethalRuneDamage, out var lethal);
-                var spells = new System.Collections.Generic.Dictionary<int, double>();
+                var spells = new Dictionary<int, double>();
                 foreach (var spell in spellStats)
                 {
                     // Throwing abandons the whole pass, so no player is given a partial spell map,

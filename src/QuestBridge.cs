@@ -115,11 +115,11 @@ internal static class QuestBridge
         active = null;
         activeKind = null;
         scores.Clear();
-        ResetCore();
-        ResetCoop();
+        ResetSamples();
+        ResetHerdingAndOrders();
     }
 
-    private static void ResetCore()
+    private static void ResetSamples()
     {
         pushSample.Clear();
         pushEnding = false;
@@ -130,7 +130,7 @@ internal static class QuestBridge
         RestoreSludgeExplosionColors();
     }
 
-    private static void ResetCoop()
+    private static void ResetHerdingAndOrders()
     {
         herdTrips.Clear();
         orderSender = null;
@@ -254,7 +254,7 @@ internal static class QuestBridge
             Kind = kind,
             Players = new Dictionary<ulong, QuestPlayerScore>(scores),
         };
-        try { SampleCore(active!, state, finalSample); }
+        try { SampleGameState(active!, state, finalSample); }
         // One failed measurement should not hide the recorded scores.
         catch (Exception exception) { GameBridge.Error("Live quest sample", exception); }
         return state;
@@ -444,7 +444,7 @@ internal static class QuestBridge
         try
         {
             var manager = __instance.__4__this;
-            if (IsCurrentCoreManager(manager) && !manager.isDespawning) Add(Objective.Stock, __1, 1);
+            if (IsCurrentManager(manager) && !manager.isDespawning) Add(Objective.Stock, __1, 1);
         }
         catch (Exception exception) { GameBridge.Error("Collect objective", exception); }
     }
@@ -462,7 +462,7 @@ internal static class QuestBridge
         {
             var manager = __instance.__4__this;
             // A statue kill counts only when a damage owner can be found.
-            if (IsCurrentCoreManager(manager) && !manager.isDespawning &&
+            if (IsCurrentManager(manager) && !manager.isDespawning &&
                     GameBridge.TryGetDamageOwner(__1, out var player, out _))
                 Add(Objective.Statues, player, 1);
         }
@@ -498,7 +498,7 @@ internal static class QuestBridge
         {
             // Credits the damage amount itself, so the total follows damage dealt rather than
             // hits.
-            if (IsCurrentCoreManager(__instance) && !__instance.isDespawning &&
+            if (IsCurrentManager(__instance) && !__instance.isDespawning &&
                     GameBridge.TryGetDamageOwner(__1, out var player, out _))
                 Add(Objective.Hunt, player, __0);
         }
@@ -507,14 +507,14 @@ internal static class QuestBridge
 
     // Objective managers share a topology base. Pointer equality prevents a
     // late callback from another objective polluting the active tallies.
-    private static bool IsCurrentCoreManager(ObjectiveManagerBase manager) =>
+    private static bool IsCurrentManager(ObjectiveManagerBase manager) =>
         manager != null && manager.IsServer && active!.Pointer == manager.Pointer;
 
     /// <summary>
     /// Only the push and clean cases read live game state; every other kind returns the copied
     /// event totals unchanged.
     /// </summary>
-    private static void SampleCore(IAmObjective objective, QuestProgress state, bool finalSample)
+    private static void SampleGameState(IAmObjective objective, QuestProgress state, bool finalSample)
     {
         switch (state.Kind)
         {
@@ -546,7 +546,7 @@ internal static class QuestBridge
         try
         {
             // Only the manager of the live objective is read.
-            if (!IsCurrentCoreManager(__instance)) return;
+            if (!IsCurrentManager(__instance)) return;
             ReadSpheresInZone(__instance);
             // Set only after a successful read, so a throwing read leaves live reads enabled.
             pushEnding = true;

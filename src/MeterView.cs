@@ -51,7 +51,7 @@ public sealed class MeterView : MonoBehaviour
             Root.anchorMax = new Vector2(1, 1);
             Background = Root.gameObject.AddComponent<Image>();
             Background.raycastTarget = false;
-            Icon = Rect("SpellIcon", Root, 4, 3, 19, 19).gameObject.AddComponent<Image>();
+            Icon = Rect("SpellIcon", Root, RowInset, 3, 19, 19).gameObject.AddComponent<Image>();
             Icon.preserveAspect = true;
             Icon.raycastTarget = false;
             // Explicit, non-padded anchors keep text boxes independent; with an overflowing first column,
@@ -95,11 +95,11 @@ public sealed class MeterView : MonoBehaviour
 
         internal void Layout(float width, float nameWidth, float dpsWidth, float damageWidth, float shareWidth)
         {
-            Icon.rectTransform.anchoredPosition = new Vector2(4 + SpellInset, -3);
+            Icon.rectTransform.anchoredPosition = new Vector2(RowInset + SpellInset, -3);
             // Notes span the full row minus 8 units. Other names are clipped to their column after
             // subtracting indents, and the width never goes below 0.
-            Position(Name, 4 + Indent + SpellInset, IsNote ? width - 8 : Mathf.Max(0, nameWidth - Indent - SpellInset));
-            var x = 4 + nameWidth + ColumnGap;
+            Position(Name, RowInset + Indent + SpellInset, IsNote ? width - 8 : Mathf.Max(0, nameWidth - Indent - SpellInset));
+            var x = RowInset + nameWidth + ColumnGap;
             Position(Dps, x, dpsWidth);
             x += dpsWidth + ColumnGap;
             Position(Damage, x, damageWidth);
@@ -128,10 +128,10 @@ public sealed class MeterView : MonoBehaviour
     private Sprite cardStone, cardLines;
     private NativeCardFrame meterCardFrame, settingsCardFrame;
     private NativeCardDivider bossDivider;
-    private TMP_InputField bossRetentionInput;
+    private TMP_InputField resultsHoldInput;
     private float nextCardSearch;
-    private readonly List<UnityEngine.Events.UnityAction> actions = new List<UnityAction>();
-    private readonly List<UnityEngine.Events.UnityAction<string>> textActions = new List<UnityAction<string>>();
+    private readonly List<UnityAction> actions = new List<UnityAction>();
+    private readonly List<UnityAction<string>> textActions = new List<UnityAction<string>>();
     private readonly List<TableLine> lines = new List<TableLine>();
     private readonly List<Action> settingsRefresh = new List<Action>();
     private readonly List<TextMeshProUGUI> textElements = new List<TextMeshProUGUI>();
@@ -162,7 +162,7 @@ public sealed class MeterView : MonoBehaviour
             // While a key is being captured, hotkeys are ignored, so pressing the toggle key
             // assigns it instead of toggling.
             if (capturingKey != null) CaptureKey();
-            else if (bossRetentionInput == null || !bossRetentionInput.isFocused)
+            else if (resultsHoldInput == null || !resultsHoldInput.isFocused)
             {
                 if (KeyPressed(cfg.ToggleKey.Value)) cfg.Visible.Value = !cfg.Visible.Value;
                 if (KeyPressed(cfg.DetailKey.Value)) cfg.Spells.Value = !cfg.Spells.Value;
@@ -353,18 +353,17 @@ public sealed class MeterView : MonoBehaviour
 
         window = Framed("Meter", root, PanelWidth, currentHeight);
         background = window.GetComponent<Image>();
-        var scroll = Rect("Scroll", window, FramePadding, FramePadding, PanelWidth - 36, 100).gameObject.AddComponent<ScrollRect>();
-        meterScroll = scroll;
-        viewport = Rect("Viewport", scroll.transform, 0, 0, PanelWidth - 36, 100);
+        meterScroll = Rect("Scroll", window, FramePadding, FramePadding, PanelWidth - 36, 100).gameObject.AddComponent<ScrollRect>();
+        viewport = Rect("Viewport", meterScroll.transform, 0, 0, PanelWidth - 36, 100);
         viewport.gameObject.AddComponent<RectMask2D>();
         viewport.gameObject.AddComponent<Image>().color = Color.clear;
         body = Rect("Rows", viewport, 0, 0, PanelWidth - 36, 100);
-        scroll.viewport = viewport;
-        scroll.content = body;
-        scroll.horizontal = false;
-        scroll.vertical = true;
-        scroll.movementType = ScrollRect.MovementType.Clamped;
-        scroll.scrollSensitivity = 24;
+        meterScroll.viewport = viewport;
+        meterScroll.content = body;
+        meterScroll.horizontal = false;
+        meterScroll.vertical = true;
+        meterScroll.movementType = ScrollRect.MovementType.Clamped;
+        meterScroll.scrollSensitivity = 24;
         settings = Framed("Settings", root, 550, 700);
         settingsCaption = Text(settings, "BRIGADE DPS · НАСТРОЙКИ", FramePadding, 8, 480, 32, 20, Gold);
         settingsCaption.overflowMode = TextOverflowModes.Overflow;
@@ -400,7 +399,7 @@ public sealed class MeterView : MonoBehaviour
         Toggle("Названия заклинаний", cfg.SpellNames, ref y);
         Toggle("Названия по первым буквам", cfg.AbbreviateSpells, ref y);
         Toggle("Статистика босса", cfg.Boss, ref y);
-        BossRetentionField(ref y);
+        ResultsHoldField(ref y);
         Toggle("На экране результатов", cfg.Results, ref y);
         Toggle("В одиночной игре", cfg.Solo, ref y);
         Toggle("Закрепить окно", cfg.Locked, ref y);
@@ -442,7 +441,7 @@ public sealed class MeterView : MonoBehaviour
     }
 
     [HideFromIl2Cpp]
-    private void BossRetentionField(ref float y)
+    private void ResultsHoldField(ref float y)
     {
         Text(settingsBody, "Итоги босса после смерти (с)", 4, y, 322, 31, 15, Paper);
         Button(settingsBody, "−", 350, y, 32, 29, () => cfg.ResultsHoldSeconds.Value = Math.Max(0, cfg.ResultsHoldSeconds.Value - 1));
@@ -452,27 +451,27 @@ public sealed class MeterView : MonoBehaviour
         var text = Text(field, "", 3, 0, 70, 29, 14, Gold);
         text.alignment = TextAlignmentOptions.Center;
         text.richText = false;
-        bossRetentionInput = field.gameObject.AddComponent<TMP_InputField>();
-        bossRetentionInput.textViewport = field;
-        bossRetentionInput.textComponent = text;
-        bossRetentionInput.targetGraphic = box;
-        bossRetentionInput.contentType = TMP_InputField.ContentType.IntegerNumber;
-        bossRetentionInput.characterLimit = 4;
-        bossRetentionInput.lineType = TMP_InputField.LineType.SingleLine;
+        resultsHoldInput = field.gameObject.AddComponent<TMP_InputField>();
+        resultsHoldInput.textViewport = field;
+        resultsHoldInput.textComponent = text;
+        resultsHoldInput.targetGraphic = box;
+        resultsHoldInput.contentType = TMP_InputField.ContentType.IntegerNumber;
+        resultsHoldInput.characterLimit = 4;
+        resultsHoldInput.lineType = TMP_InputField.LineType.SingleLine;
         // The converted delegate is kept in textActions for as long as the listener is registered.
-        UnityEngine.Events.UnityAction<string> commit = DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction<string>>(new Action<string>((string value) =>
+        UnityAction<string> commit = DelegateSupport.ConvertDelegate<UnityAction<string>>(new Action<string>((string value) =>
         {
             // Non-numeric input leaves the value unchanged, and numbers are clamped to 0..3600.
             // The field is then rewritten with the stored value, so 5000 shows as 3600 and -5 as
             // 0.
             if (int.TryParse(value, out var seconds)) cfg.ResultsHoldSeconds.Value = Math.Clamp(seconds, 0, 3600);
-            bossRetentionInput.SetTextWithoutNotify(cfg.ResultsHoldSeconds.Value.ToString(CultureInfo.InvariantCulture));
+            resultsHoldInput.SetTextWithoutNotify(cfg.ResultsHoldSeconds.Value.ToString(CultureInfo.InvariantCulture));
         }));
         textActions.Add(commit);
-        bossRetentionInput.onEndEdit.AddListener(commit);
+        resultsHoldInput.onEndEdit.AddListener(commit);
         Button(settingsBody, "+", 468, y, 32, 29, () => cfg.ResultsHoldSeconds.Value = Math.Min(3600, cfg.ResultsHoldSeconds.Value + 1));
         // The text is not overwritten while the player is typing in the field.
-        settingsRefresh.Add(() => { if (!bossRetentionInput.isFocused) bossRetentionInput.SetTextWithoutNotify(cfg.ResultsHoldSeconds.Value.ToString(CultureInfo.InvariantCulture)); });
+        settingsRefresh.Add(() => { if (!resultsHoldInput.isFocused) resultsHoldInput.SetTextWithoutNotify(cfg.ResultsHoldSeconds.Value.ToString(CultureInfo.InvariantCulture)); });
         y += 37;
     }
 
@@ -502,9 +501,9 @@ public sealed class MeterView : MonoBehaviour
             // shown.
             if (cfg.PlacementStored.Value)
             {
-                var edge = EffectiveScale();
-                cfg.SavePlacement(window.anchoredPosition.x, -window.anchoredPosition.y, currentWidth * edge, currentHeight * edge,
-                    root.rect.width, root.rect.height, 6 * edge);
+                var scale = EffectiveScale();
+                cfg.SavePlacement(window.anchoredPosition.x, -window.anchoredPosition.y, currentWidth * scale, currentHeight * scale,
+                    root.rect.width, root.rect.height, 6 * scale);
             }
         });
         settingsRefresh.Add(() => value.text = Tr(option.Value ? far : near));
@@ -619,7 +618,7 @@ public sealed class MeterView : MonoBehaviour
 
     private void LayoutMeter()
     {
-        var edge = EffectiveScale();
+        var scale = EffectiveScale();
         var name = 0f; var dps = 0f; var damage = 0f; var share = 0f; var note = 0f;
         for (var i = 0; i < used; i++)
         {
@@ -637,7 +636,7 @@ public sealed class MeterView : MonoBehaviour
         // name 120, DPS 40, damage 50 and share 35 give values 143 and needed 307. The result is
         // floored at 100 and capped at the canvas width divided by the scale, minus 12.
         var needed = Mathf.Max(name + values, note) + 8 + 36;
-        currentWidth = Mathf.Min(Mathf.Max(100f, needed), root.rect.width / edge - 12);
+        currentWidth = Mathf.Min(Mathf.Max(100f, needed), root.rect.width / scale - 12);
         // The name column takes back whatever width is left over, so the value columns stay flush
         // with the right edge. In the example above it is 307 - 36 - 8 - 143 = 120.
         name = Mathf.Max(0, currentWidth - 36 - 8 - values);
@@ -647,7 +646,7 @@ public sealed class MeterView : MonoBehaviour
         // the configured fraction of the canvas height. It is converted to unscaled units and
         // never goes below 61. At a 1080 canvas height, scale 1 and fraction 0.6, that is
         // min(1068, 648) = 648.
-        var maxHeight = Mathf.Max(61f, Mathf.Min(root.rect.height - 12 * edge, root.rect.height * cfg.Height.Value) / edge);
+        var maxHeight = Mathf.Max(61f, Mathf.Min(root.rect.height - 12 * scale, root.rect.height * cfg.Height.Value) / scale);
         // The 36 adds the top and bottom frame padding. Content taller than the limit is reached
         // by scrolling instead of growing the window.
         currentHeight = Mathf.Min(contentHeight + 36, maxHeight);
@@ -847,9 +846,9 @@ public sealed class MeterView : MonoBehaviour
         if (!dragging) return;
         dragging = false;
         // Preserve both the exact margin and whether the window grows down or up.
-        var edge = EffectiveScale();
+        var scale = EffectiveScale();
         cfg.SavePlacement(window.anchoredPosition.x, -window.anchoredPosition.y,
-            currentWidth * edge, currentHeight * edge, root.rect.width, root.rect.height, 6 * edge);
+            currentWidth * scale, currentHeight * scale, root.rect.width, root.rect.height, 6 * scale);
         if (meterScroll != null) meterScroll.enabled = true;
     }
 
@@ -942,7 +941,7 @@ public sealed class MeterView : MonoBehaviour
                 // perpendicular distance. The corner pixel gives about -17.7 and stays
                 // transparent. A pixel at edgeX 10, edgeY 100 gives 10, which falls in the "worn
                 // outer stone" band.
-                var distance = (float)Math.Min(Math.Min(edgeX, edgeY), (edgeX + edgeY - 25) * .7071f);
+                var distance = Math.Min(Math.Min(edgeX, edgeY), (edgeX + edgeY - 25) * .7071f);
                 // A regular 45-degree chamfer, drawn as a game-like stone outline rather than two swapped borders.
                 if (edgeX > 29 && edgeX < 38 && edgeY < 7 || edgeY > 36 && edgeY < 43 && edgeX < 5) distance -= 5;
                 Color color = Color.clear;
@@ -981,14 +980,14 @@ public sealed class MeterView : MonoBehaviour
             pixels[i] = new Color((value >> 16 & 255) / 255f, (value >> 8 & 255) / 255f, (value & 255) / 255f, (value >> 24) / 255f);
         }
         // SetPixels needs the artwork to supply exactly 192 × 192 values.
-        windowFrameTexture = new Texture2D(192, 192, TextureFormat.RGBA32, false) { name = "BrigadeDps.CardFrame" };
+        windowFrameTexture = new Texture2D(FrameArtwork.Size, FrameArtwork.Size, TextureFormat.RGBA32, false) { name = "BrigadeDps.CardFrame" };
         windowFrameTexture.wrapMode = TextureWrapMode.Clamp;
         windowFrameTexture.filterMode = FilterMode.Bilinear;
         windowFrameTexture.SetPixels(pixels);
         windowFrameTexture.Apply();
         // The 48-pixel borders keep their size, and only the middle of the sprite stretches.
-        return Sprite.Create(windowFrameTexture, new Rect(0, 0, 192, 192), new Vector2(.5f, .5f), 100,
-            0, SpriteMeshType.FullRect, new Vector4(48, 48, 48, 48));
+        return Sprite.Create(windowFrameTexture, new Rect(0, 0, FrameArtwork.Size, FrameArtwork.Size), new Vector2(.5f, .5f), 100,
+            0, SpriteMeshType.FullRect, new Vector4(FrameArtwork.Slice, FrameArtwork.Slice, FrameArtwork.Slice, FrameArtwork.Slice));
     }
 
     private void StoneEdge(RectTransform parent, float multiplier, Sprite artwork = null)
@@ -1079,7 +1078,7 @@ public sealed class MeterView : MonoBehaviour
         // Turns off automatic keyboard and gamepad navigation between the overlay's buttons.
         navigation.mode = Navigation.Mode.None;
         button.navigation = navigation;
-        UnityEngine.Events.UnityAction click = DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(action);
+        UnityAction click = DelegateSupport.ConvertDelegate<UnityAction>(action);
         // Each converted click delegate is kept in actions for as long as its listener is
         // registered.
         actions.Add(click);

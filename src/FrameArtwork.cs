@@ -32,31 +32,31 @@ public static class FrameArtwork
                 double py = y + (sy + 0.5) / 2;
                 // Distance to the nearer vertical edge and the nearer horizontal edge; this
                 // folding gives the four-way symmetry.
-                double left = Math.Min(px, Size - px), bottom = Math.Min(py, Size - py);
+                double edgeX = Math.Min(px, Size - px), edgeY = Math.Min(py, Size - py);
                 // Depth inside the frame: inset 2 from each edge and cut by a diagonal. The factor
-                // .7071 turns left + bottom − 13 into a perpendicular distance.
-                double d = Math.Min(Math.Min(left - 2, bottom - 2), (left + bottom - 13) * .7071);
-                if ((left > 35 && left < 42 && bottom < 6) || (bottom > 35 && bottom < 42 && left < 6)) d -= 3;
+                // .7071 turns edgeX + edgeY − 13 into a perpendicular distance.
+                double d = Math.Min(Math.Min(edgeX - 2, edgeY - 2), (edgeX + edgeY - 13) * .7071);
+                if ((edgeX > 35 && edgeX < 42 && edgeY < 6) || (edgeY > 35 && edgeY < 42 && edgeX < 6)) d -= 3;
                 // Skips samples outside the outline, and also samples in the empty middle region.
-                if (d < 0 || Math.Min(left, bottom) > 34) continue;
+                if (d < 0 || Math.Min(edgeX, edgeY) > 34) continue;
                 double bevel = d < 3 ? .16 : d < 8 ? .27 : .19;
-                if (left + bottom < 26 && d > 3 && d < 7) bevel = .34;
-                if (left > 38 && left < 43 && bottom > 26 || bottom > 38 && bottom < 43 && left > 26) bevel *= .7;
+                if (edgeX + edgeY < 26 && d > 3 && d < 7) bevel = .34;
+                if (edgeX > 38 && edgeX < 43 && edgeY > 26 || edgeY > 38 && edgeY < 43 && edgeX > 26) bevel *= .7;
                 // Distance to a ring of radius 7 centred at (22,22). The lines below add straight
                 // strokes by taking the minimum distance.
-                double shape = Math.Abs(Math.Sqrt((left - 22) * (left - 22) + (bottom - 22) * (bottom - 22)) - 7);
-                if (left >= 30) shape = Math.Min(shape, Math.Min(Math.Abs(bottom - 14), Math.Abs(bottom - 23)));
-                if (bottom >= 30) shape = Math.Min(shape, Math.Min(Math.Abs(left - 14), Math.Abs(left - 23)));
-                shape = Math.Min(shape, Segment(left, bottom, 22, 15, 34, 14));
-                shape = Math.Min(shape, Segment(left, bottom, 15, 22, 14, 34));
-                shape = Math.Min(shape, Segment(left, bottom, 29, 22, 34, 23));
-                shape = Math.Min(shape, Segment(left, bottom, 22, 29, 23, 34));
-                shape = Math.Min(shape, Segment(left, bottom, 9, 22, 10, 10));
-                shape = Math.Min(shape, Segment(left, bottom, 10, 10, 22, 9));
-                shape = Math.Min(shape, Segment(left, bottom, 10, 17, 17, 10));
-                shape = Math.Min(shape, Segment(left, bottom, 30, 34, 34, 30));
-                shape = Math.Min(shape, Segment(left, bottom, 34, 30, 34, 34));
-                shape = Math.Min(shape, Segment(left, bottom, 34, 34, 30, 34));
+                double shape = Math.Abs(Math.Sqrt((edgeX - 22) * (edgeX - 22) + (edgeY - 22) * (edgeY - 22)) - 7);
+                if (edgeX >= 30) shape = Math.Min(shape, Math.Min(Math.Abs(edgeY - 14), Math.Abs(edgeY - 23)));
+                if (edgeY >= 30) shape = Math.Min(shape, Math.Min(Math.Abs(edgeX - 14), Math.Abs(edgeX - 23)));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 22, 15, 34, 14));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 15, 22, 14, 34));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 29, 22, 34, 23));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 22, 29, 23, 34));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 9, 22, 10, 10));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 10, 10, 22, 9));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 10, 17, 17, 10));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 30, 34, 34, 30));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 34, 30, 34, 34));
+                shape = Math.Min(shape, Segment(edgeX, edgeY, 34, 34, 30, 34));
                 // gemMask is 1 within 0.25 of a stroke and fades to 0 at 1.25. The gem term adds a
                 // Gaussian glow around it.
                 double gem = .30 * Math.Exp(-(shape * shape) / 7), gemMask = Math.Clamp(1.25 - shape, 0, 1);
